@@ -207,8 +207,8 @@ namespace ShadowMap {
                                        1.01f,
                                        500.0f, graphics.GraphicsDevice);
             player.Camera.VolumeInfo = playerBox;
-            player.AddPlayerCallback(new VPlayer.UpdatePlayerCallback(VTerrain.UpdatePlayerCallback), terrain);
-            player.AddCameraCallback(new VCamera.UpdateCameraCallback(VTerrain.UpdateCameraCallback), terrain);
+            player.AddPlayerCallback(new UpdatePlayer(VTerrain.UpdatePlayerCallback), terrain);
+            player.AddCameraCallback(new UpdateCamera(VTerrain.UpdateCameraCallback), terrain);
 
             player.Position = new Vector3(100.0f, 30.0f, 100.0f);
             player.Rotate(0.0f, -135.0f, 0.0f);

@@ -1,0 +1,30 @@
+// Stand-in for the FontRenderer bitmap-font library, which these machines can't have. The font
+// file names a system font family and a pixel size; text is drawn with System.Drawing onto the
+// back buffer through the sprite batch, at the colour's alpha.
+using System.Drawing;
+using System.Xml.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace FontRenderer
+{
+    public class Font
+    {
+        private readonly string family;
+        private readonly float size;
+
+        internal Font(XElement description)
+        {
+            family = (string)description.Attribute("Family");
+            size = (float)description.Attribute("Size");
+        }
+
+        public void DrawArgs(Vector2 position, float scale, Microsoft.Xna.Framework.Graphics.Color color,
+            SpriteBatch batch, string format, params object[] args)
+        {
+            using (System.Drawing.Font font = new System.Drawing.Font(family, size * scale, GraphicsUnit.Pixel))
+            using (SolidBrush brush = new SolidBrush(color.ToDrawing()))
+                batch.Canvas.DrawString(string.Format(format, args), font, brush, position.X, position.Y);
+        }
+    }
+}
