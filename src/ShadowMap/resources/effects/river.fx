@@ -1,0 +1,8 @@
+// Placeholder: the parameters and techniques the game sets; no shader code runs here.
+float4x4 WorldView;
+float4x4 Projection;
+float4 FogColor;
+float FogDensity;
+float NearPlane;
+float PlaneDivFactor;
+technique River { pass P0 { } }
