@@ -114,7 +114,7 @@ namespace Microsoft.Xna.Framework
             Components = new GameComponentCollection();
             Window = new GameWindow();
             IsFixedTimeStep = true;
-            TargetElapsedTime = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
+            TargetElapsedTime = TimeSpan.FromTicks(166667);
         }
 
         public GameServiceContainer Services { get; private set; }
