@@ -202,28 +202,27 @@ namespace ShadowMap.ZenroDor
 
             Vector2[] p = new Vector2[8];
             Vector2[] p1 = new Vector2[8];
-            Vector3 projected;
+            Vector4 projected;
             for (int i = 0; i < 8; i++)
             {
-                projected = Vector3.Transform( eyeFrustum[i], l_VP );
-                // Vector3.Transform drops W, so the divide here is by Z.
-                p[i].X = projected.X / projected.Z;
-                p[i].Y = projected.Y / projected.Z;
+                projected = Vector4.Transform( new Vector4( eyeFrustum[i], 1 ), l_VP );
+                p[i].X = projected.X / projected.W;
+                p[i].Y = projected.Y / projected.W;
 
-                projected = Vector3.Transform( eyeOnLightFrustum[i], l_VP );
-                p1[i].X = projected.X / projected.Z;
-                p1[i].Y = projected.Y / projected.Z;
+                projected = Vector4.Transform( new Vector4( eyeOnLightFrustum[i], 1 ), l_VP );
+                p1[i].X = projected.X / projected.W;
+                p1[i].Y = projected.Y / projected.W;
             }
 
             // Midpoints of corners 0-2 and 4-6. Their projections define the line of sight l_ray.
             Vector3 p1_ = eyeFrustum[0] + (eyeFrustum[2] - eyeFrustum[0]) * .5f;
             Vector3 p2_ = eyeFrustum[4] + (eyeFrustum[6] - eyeFrustum[4]) * .5f;
 
-            p1_ = Vector3.Transform( p1_, l_VP );
-            Vector2 l_p1 = new Vector2( p1_.X / p1_.Z, p1_.Y /p1_.Z );
+            projected = Vector4.Transform( new Vector4( p1_, 1 ), l_VP );
+            Vector2 l_p1 = new Vector2( projected.X / projected.W, projected.Y / projected.W );
 
-            p2_ = Vector3.Transform( p2_, l_VP );
-            Vector2 l_p2 = new Vector2( p2_.X / p2_.Z, p2_.Y / p2_.Z );
+            projected = Vector4.Transform( new Vector4( p2_, 1 ), l_VP );
+            Vector2 l_p2 = new Vector2( projected.X / projected.W, projected.Y / projected.W );
             
             Ray2D l_ray = new Ray2D( l_p1, l_p2 - l_p1 );
 

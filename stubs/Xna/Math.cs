@@ -105,6 +105,8 @@ namespace Microsoft.Xna.Framework
             W = w;
         }
 
+        public Vector4(Vector3 value, float w) : this(value.X, value.Y, value.Z, w) { }
+
         public static Vector4 Zero { get { return new Vector4(0, 0, 0, 0); } }
         public static Vector4 One { get { return new Vector4(1, 1, 1, 1); } }
 
