@@ -18,7 +18,7 @@ namespace Microsoft.Xna.Framework.Graphics
     public enum CreateOptions { HardwareVertexProcessing }
     public enum CullMode { None, CullClockwiseFace, CullCounterClockwiseFace }
     public enum FillMode { Solid }
-    public enum Blend { One, SourceAlpha, InverseSourceAlpha }
+    public enum Blend { SourceAlpha, InverseSourceAlpha }
     public enum PrimitiveType { LineList, TriangleList, TriangleStrip, TriangleFan }
     [Flags]
     public enum ResourceUsage { None = 0, WriteOnly = 8, SoftwareProcessing = 16 }
@@ -189,11 +189,6 @@ namespace Microsoft.Xna.Framework.Graphics
                 this.renderTarget = renderTarget;
         }
 
-        public RenderTarget2D GetRenderTarget(int renderTargetIndex)
-        {
-            return renderTargetIndex == 0 ? renderTarget : null;
-        }
-
         public void ResolveRenderTarget(int renderTargetIndex)
         {
         }
@@ -226,15 +221,11 @@ namespace Microsoft.Xna.Framework.Graphics
         public DepthStencilBuffer(GraphicsDevice graphicsDevice, int width, int height, DepthFormat format,
             MultiSampleType multiSampleType, int multiSampleQuality)
         {
-            Width = width;
-            Height = height;
             Format = format;
             MultiSampleType = multiSampleType;
             MultiSampleQuality = multiSampleQuality;
         }
 
-        public int Width { get; private set; }
-        public int Height { get; private set; }
         public DepthFormat Format { get; private set; }
         public MultiSampleType MultiSampleType { get; private set; }
         public int MultiSampleQuality { get; private set; }
@@ -288,11 +279,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public void SetData<T>(T[] data) where T : struct
         {
             Data = RawData.From(data);
-        }
-
-        public void GetData<T>(T[] data) where T : struct
-        {
-            RawData.To(Data, data);
         }
     }
 
@@ -465,7 +451,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public void SetValue(Matrix value) { this.value = value; }
         public void SetValue(Texture value) { this.value = value; }
 
-        public bool GetValueBoolean() { return (bool)value; }
         public int GetValueInt32() { return (int)value; }
         public float GetValueSingle() { return (float)value; }
         public Matrix GetValueMatrix() { return (Matrix)value; }
@@ -479,8 +464,6 @@ namespace Microsoft.Xna.Framework.Graphics
 
     public class EffectPass
     {
-        internal EffectPass(string name) { Name = name; }
-        public string Name { get; private set; }
         public void Begin() { }
         public void End() { }
     }
@@ -524,7 +507,7 @@ namespace Microsoft.Xna.Framework.Graphics
                 else if (m.Groups[1].Success)
                     techniques.Add(new EffectTechnique(m.Groups[1].Value));
                 else if (m.Groups[2].Success)
-                    techniques[techniques.Count - 1].Passes.Add(new EffectPass(m.Groups[2].Value));
+                    techniques[techniques.Count - 1].Passes.Add(new EffectPass());
                 else if (depth == 0)
                     parameters.Add(new EffectParameter(m.Groups[3].Value));
             }

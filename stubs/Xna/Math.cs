@@ -36,7 +36,6 @@ namespace Microsoft.Xna.Framework
         public static Vector2 operator *(float s, Vector2 a) { return a * s; }
         public static Vector2 operator /(Vector2 a, float s) { return new Vector2(a.X / s, a.Y / s); }
 
-        public override string ToString() { return "{X:" + X + " Y:" + Y + "}"; }
     }
 
     public struct Vector3
@@ -55,7 +54,6 @@ namespace Microsoft.Xna.Framework
         public Vector3(Vector2 value, float z) : this(value.X, value.Y, z) { }
 
         public static Vector3 Zero { get { return new Vector3(0, 0, 0); } }
-        public static Vector3 One { get { return new Vector3(1, 1, 1); } }
         public static Vector3 UnitX { get { return new Vector3(1, 0, 0); } }
         public static Vector3 UnitY { get { return new Vector3(0, 1, 0); } }
         public static Vector3 UnitZ { get { return new Vector3(0, 0, 1); } }
@@ -115,8 +113,6 @@ namespace Microsoft.Xna.Framework
             N.Vector4 v = N.Vector4.Transform(new N.Vector4(vector.X, vector.Y, vector.Z, vector.W), matrix.ToNumerics());
             return new Vector4(v.X, v.Y, v.Z, v.W);
         }
-
-        public override string ToString() { return "{X:" + X + " Y:" + Y + " Z:" + Z + " W:" + W + "}"; }
     }
 
     public struct Matrix
