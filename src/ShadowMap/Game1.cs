@@ -584,6 +584,7 @@ namespace ShadowMap {
         protected override void Update(GameTime gameTime) {
             // Update the FPS counter
             total += (float)gameTime.ElapsedGameTime.TotalSeconds;
+            internalFps++;
             // total is reset to zero rather than reduced by one second. fps therefore holds the
             // frame count of the last window, which runs until at least one second has passed.
             if (total >= 1.0f) {
@@ -591,7 +592,6 @@ namespace ShadowMap {
                 internalFps = 0;
                 total = 0.0f;
             }
-            internalFps++;
 
             //get input
             KeyboardState ks = Keyboard.GetState();

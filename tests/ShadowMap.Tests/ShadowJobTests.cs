@@ -123,11 +123,14 @@ namespace ShadowMap.Tests
         {
             using (GameRun run = new GameRun())
             {
-                run.Frames(2 * 60 - 1);
+                Assert.Equal(0, run.Field<int>("fps"));
+                run.Frames(60 - 1);
                 Assert.Equal(60, run.Field<int>("fps"));
 
                 run.Game.TargetElapsedTime = TimeSpan.FromTicks(333334);
-                run.Frames(2 * 30);
+                run.Frames(29);
+                Assert.Equal(60, run.Field<int>("fps"));
+                run.Frames(1);
                 Assert.Equal(30, run.Field<int>("fps"));
             }
         }
