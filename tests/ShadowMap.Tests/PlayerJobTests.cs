@@ -113,23 +113,24 @@ namespace ShadowMap.Tests
             using (GameRun run = new GameRun())
             {
                 run.Frames(60);
-                string[,] actions = { { "W", "jump" }, { "A", "attack1" }, { "S", "attack2" }, { "D", "attack3" } };
-                for (int a = 0; a < actions.GetLength(0); a++)
+                Keys[] keys = { Keys.W, Keys.A, Keys.S, Keys.D };
+                string[] clips = { "jump", "attack1", "attack2", "attack3" };
+                for (int a = 0; a < keys.Length; a++)
                 {
-                    run.Hold((Keys)Enum.Parse(typeof(Keys), actions[a, 0]), 1);
-                    Assert.Equal(actions[a, 1], run.Clip);
+                    run.Hold(keys[a], 1);
+                    Assert.Equal(clips[a], run.Clip);
                     Assert.True(run.Dwarf.IsAnimating);
                     Assert.False(run.Dwarf.Controller.IsLooping);
 
                     Vector3 start = run.Player.Position;
                     run.Hold(Keys.Up, 20);
-                    Assert.Equal(actions[a, 1], run.Clip);
+                    Assert.Equal(clips[a], run.Clip);
                     Assert.Equal(0.0f, Flat(run.Player.Position - start).Length());
 
                     long duration = run.Dwarf.Controller.Duration;
                     int frames = (int)(duration / run.Game.TargetElapsedTime.Ticks) - 21;
                     run.Frames(frames);
-                    Assert.Equal(actions[a, 1], run.Clip);
+                    Assert.Equal(clips[a], run.Clip);
                     run.Frames(2);
                     Assert.False(run.Dwarf.IsAnimating);
                     Assert.Contains(run.Clip, new[] { "idle0", "idle1" });
