@@ -142,8 +142,9 @@ namespace Microsoft.Xna.Framework
                 form.KeyDown += (sender, e) => Input.Keyboard.Press((Input.Keys)e.KeyCode);
                 form.KeyUp += (sender, e) => Input.Keyboard.Release((Input.Keys)e.KeyCode);
                 screen.Dock = DockStyle.Fill;
+                screen.Image = device.BackBuffer;
                 form.Controls.Add(screen);
-                present = () => { screen.Image = device.BackBuffer; screen.Invalidate(); };
+                present = screen.Invalidate;
                 timer.Interval = 1;
                 timer.Tick += (sender, e) => Tick();
                 timer.Start();

@@ -96,9 +96,14 @@ namespace Microsoft.Xna.Framework.Graphics
     {
         public static byte[] From<T>(T[] data) where T : struct
         {
-            byte[] bytes = new byte[Marshal.SizeOf(typeof(T)) * data.Length];
+            return Into(data, new byte[Marshal.SizeOf(typeof(T)) * data.Length]);
+        }
+
+        /// <summary>Copies as much of data as the bytes hold, and returns them.</summary>
+        public static byte[] Into<T>(T[] data, byte[] bytes) where T : struct
+        {
             GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try { Marshal.Copy(handle.AddrOfPinnedObject(), bytes, 0, bytes.Length); }
+            try { Marshal.Copy(handle.AddrOfPinnedObject(), bytes, 0, Math.Min(bytes.Length, Marshal.SizeOf(typeof(T)) * data.Length)); }
             finally { handle.Free(); }
             return bytes;
         }
@@ -386,7 +391,7 @@ namespace Microsoft.Xna.Framework.Graphics
 
         public void SetData<T>(T[] data) where T : struct
         {
-            Buffer.BlockCopy(RawData.From(data), 0, Pixels, 0, Math.Min(Pixels.Length, Marshal.SizeOf(typeof(T)) * data.Length));
+            RawData.Into(data, Pixels);
         }
 
         public void GetData<T>(T[] data) where T : struct
