@@ -112,7 +112,7 @@ namespace ShadowMap.ZenroDor
             x /= vecScale.X;
             z /= vecScale.Z;
 
-            if (x < 0.0f || z < 0.0f || x >= heightMap.Width || z >= heightMap.Height)
+            if (x < 0.0f || z < 0.0f || x >= heightMap.Width - 1 || z >= heightMap.Height - 1)
                 return 0.0f;
 
             float height1, height2, height3, height4;
@@ -332,7 +332,7 @@ namespace ShadowMap.ZenroDor
             // compute the cross product of tangent vectors
             float height1 = heightMap.Data[index] * vecScale.Y;
             float height2 = heightMap.Data[index + deltaX] * vecScale.Y;
-            float height3 = heightMap.Data[index + deltaZ] * vecScale.Y;
+            float height3 = heightMap.Data[index + deltaZ * heightMap.Width] * vecScale.Y;
 
             Vector3 tangentX = new Vector3(vecScale.X, height2 - height1, 0.0f);
             Vector3 tangentZ = new Vector3(0.0f, height3 - height1, vecScale.Z);

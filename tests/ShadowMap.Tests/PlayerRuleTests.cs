@@ -16,7 +16,7 @@ namespace ShadowMap.Tests
         }
 
         [Fact]
-        public void GetHeightFollowsTheTileDiagonalAndIsZeroOffTheMap()
+        public void HeightFollowsTheTileDiagonalNormalsTheRowsAndHeightIsZeroOffTheTiles()
         {
             // Corners of the one tile: (0,0) = 0, (1,0) = 4, (0,1) = 8, (1,1) = 0.
             VTerrain terrain = new VTerrain();
@@ -35,6 +35,15 @@ namespace ShadowMap.Tests
 
             Assert.Equal(0.0f, terrain.GetHeight(-0.5f, 0.5f, false));
             Assert.Equal(0.0f, terrain.GetHeight(0.5f, 2.5f, true));
+            // Past the last sample there is no tile, in either direction.
+            Assert.Equal(0.0f, terrain.GetHeight(1.5f, 0.5f, false));
+            Assert.Equal(0.0f, terrain.GetHeight(0.5f, 1.5f, true));
+
+            // Rises of 4 along x and 8 along z, the next row.
+            Vector3 normal = terrain.GetHeightMapNormal(0, 0);
+            Assert.Equal(-4.0f / 9, normal.X, 4);
+            Assert.Equal(1.0f / 9, normal.Y, 4);
+            Assert.Equal(-8.0f / 9, normal.Z, 4);
         }
 
         [Fact]
