@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
@@ -52,6 +53,7 @@ namespace ShadowMap.ZenroDor
         /// </summary>
         public void ChangeEffect(Effect newEffect)
         {
+            List<Effect> oldEffects = new List<Effect>();
             // Get all BasicPaletteEffect from the model.
             foreach (ModelMesh mesh in animator.Model.Meshes)
             {
@@ -61,11 +63,15 @@ namespace ShadowMap.ZenroDor
                     BasicPaletteEffect efect = (BasicPaletteEffect)part.Effect;
                     // Each part gets its own clone so that parts keep separate textures.
                     part.Effect = newEffect.Clone( graphicsDevice );
-                    // The texture is read from the old effect before that effect is disposed.
+                    // The texture is read from the old effect before that effect is disposed. Parts
+                    // may share it, so it is disposed after the last part has read it.
                     part.Effect.Parameters["BasicTexture"].SetValue( efect.Texture );
-                    efect.Dispose();
+                    if (!oldEffects.Contains(efect))
+                        oldEffects.Add(efect);
                 }
             }
+            foreach (Effect efect in oldEffects)
+                efect.Dispose();
             // Called once, after every part holds its replacement effect.
             animator.InitializeEffectParams();
         }
@@ -77,19 +83,27 @@ namespace ShadowMap.ZenroDor
 
             // Get all BasicPaletteEffect and change it to use skinning shader.
             // NOTE We change its effect to use skinning shader HERE!
+            // The content manager hands out one model per asset, so a part that an earlier
+            // character already changed keeps its skinning shader.
             if (effect != null)
             {
+                List<Effect> oldEffects = new List<Effect>();
                 foreach (ModelMesh mesh in model.Meshes)
                 {
                     for (int i = 0; i < mesh.MeshParts.Count; i++)
                     {
                         ModelMeshPart part = mesh.MeshParts[i];
-                        BasicPaletteEffect efect = (BasicPaletteEffect)part.Effect;
+                        BasicPaletteEffect efect = part.Effect as BasicPaletteEffect;
+                        if (efect == null)
+                            continue;
                         part.Effect = effect.Clone( graphicsDevice );
                         part.Effect.Parameters["BasicTexture"].SetValue( efect.Texture );
-                        efect.Dispose();
+                        if (!oldEffects.Contains(efect))
+                            oldEffects.Add(efect);
                     }
                 }
+                foreach (Effect efect in oldEffects)
+                    efect.Dispose();
             }
             // The animator is built after the swap. A null effect leaves the loaded effects in
             // place.

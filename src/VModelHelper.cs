@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -7,10 +8,12 @@ namespace ShadowMap.ZenroDor
     {
         /// <summary>
         /// Each part gets its own clone so per-part textures stay separate. Every part must still
-        /// hold a BasicEffect, or the cast throws.
+        /// hold a BasicEffect, or the cast throws. Parts may share an effect, so the old effects are
+        /// disposed only after every part has read its texture.
         /// </summary>
         public static void ChangeModelEffect(GraphicsDevice graphicsDevice, Model model, Effect newEffect)
         {
+            List<Effect> oldEffects = new List<Effect>();
             foreach (ModelMesh mesh in model.Meshes)
             {
                 for (int i=0; i<mesh.MeshParts.Count; i++)
@@ -20,9 +23,12 @@ namespace ShadowMap.ZenroDor
                     BasicEffect oldEffect = (BasicEffect)part.Effect;
                     part.Effect = newEffect.Clone(graphicsDevice);
                     part.Effect.Parameters["BasicTexture"].SetValue(oldEffect.Texture);
-                    oldEffect.Dispose();
+                    if (!oldEffects.Contains(oldEffect))
+                        oldEffects.Add(oldEffect);
                 }
             }
+            foreach (Effect oldEffect in oldEffects)
+                oldEffect.Dispose();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using ShadowMap.ZenroDor;
 using Xunit;
@@ -41,6 +42,13 @@ namespace ShadowMap.Tests
                 Assert.Equal(100.0f, position.Z, 3);
 
                 Assert.True(run.Field<VTextSystem[]>("textPool")[Game1.TEXTPOOLIDX_SHADOW_TECHNIQUE].IsActive());
+
+                // A second character of the same asset gets the model that already holds the
+                // skinning shader, and keeps it.
+                Effect skin = run.Dwarf.Animator.Model.Meshes[0].MeshParts[0].Effect;
+                VCharacter second = new VCharacter(run.Game, run.Field<GraphicsDeviceManager>("graphics").GraphicsDevice,
+                    run.Field<ContentManager>("content"), run.Field<Effect>("skinEffect"), @"resources\models\dwarf\dwarfmodel");
+                Assert.Same(skin, second.Animator.Model.Meshes[0].MeshParts[0].Effect);
             }
         }
     }
