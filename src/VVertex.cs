@@ -18,12 +18,13 @@ namespace ShadowMap.ZenroDor
 
         public static bool operator !=(VVertex left, VVertex right)
         {
-            return left.GetHashCode() != right.GetHashCode();
+            return !(left == right);
         }
 
         public static bool operator ==(VVertex left, VVertex right)
         {
-            return left.GetHashCode() == right.GetHashCode();
+            return left.Position.Equals(right.Position) && left.Normal.Equals(right.Normal) &&
+                left.TexCoord0.Equals(right.TexCoord0) && left.TexCoord1.Equals(right.TexCoord1);
         }
 
         public override bool Equals(object obj)
@@ -33,7 +34,7 @@ namespace ShadowMap.ZenroDor
 
         public override int GetHashCode()
         {
-            return Position.GetHashCode() | Normal.GetHashCode() | TexCoord0.GetHashCode() | TexCoord1.GetHashCode();
+            return Position.GetHashCode() ^ Normal.GetHashCode() ^ TexCoord0.GetHashCode() ^ TexCoord1.GetHashCode();
         }
 
         public static readonly int SizeInBytes = Vector3.SizeInBytes * 2 + Vector2.SizeInBytes * 2;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ShadowMap.Tests
 {
-    /// <summary>The rules that walking and turning rest on: terrain height, moves, speed, callbacks, camera.</summary>
+    /// <summary>The rules that walking and turning rest on: terrain heights, normals and vertices, moves, speed, callbacks, camera.</summary>
     public class PlayerRuleTests
     {
         private static VPlayer NewPlayer()
@@ -44,6 +44,18 @@ namespace ShadowMap.Tests
             Assert.Equal(-4.0f / 9, normal.X, 4);
             Assert.Equal(1.0f / 9, normal.Y, 4);
             Assert.Equal(-8.0f / 9, normal.Z, 4);
+        }
+
+        [Fact]
+        public void TerrainVerticesAreEqualOnlyWhenEveryPartIs()
+        {
+            VVertex vertex = new VVertex(new Vector3(2, 10, 4), Vector3.Up, new Vector2(0.5f, 0), Vector2.Zero);
+            VVertex swapped = new VVertex(Vector3.Up, new Vector3(2, 10, 4), new Vector2(0.5f, 0), Vector2.Zero);
+
+            Assert.True(vertex == new VVertex(new Vector3(2, 10, 4), Vector3.Up, new Vector2(0.5f, 0), Vector2.Zero));
+            Assert.False(vertex == swapped);
+            Assert.True(vertex != swapped);
+            Assert.False(vertex.Equals(swapped));
         }
 
         [Fact]
