@@ -146,7 +146,7 @@ namespace ShadowMap.ZenroDor
             if ( hasPosition && !hasNormal )
             {
                 // These flags are saved so settings made outside a batch survive it; they are
-                // restored after the BasicEffect path.
+                // restored after drawing, whichever effect drew.
                 bool vertexColorEnabledTemp = basicEffect.VertexColorEnabled;
                 bool textureEnabledTemp = basicEffect.TextureEnabled;
                 VertexBuffer vertexBuffer = null;
@@ -213,10 +213,14 @@ namespace ShadowMap.ZenroDor
                         pass.End();
                     }
                     basicEffect.End();
-
-                    basicEffect.VertexColorEnabled = vertexColorEnabledTemp;
-                    basicEffect.TextureEnabled = textureEnabledTemp;
                 }
+
+                basicEffect.VertexColorEnabled = vertexColorEnabledTemp;
+                basicEffect.TextureEnabled = textureEnabledTemp;
+
+                // The buffer and declaration are made for this batch alone.
+                vertexBuffer.Dispose();
+                graphicsDevice.VertexDeclaration.Dispose();
             }
 
             // Runs whether or not anything was drawn, so an undrawable batch never leaks into the

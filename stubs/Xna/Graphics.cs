@@ -266,6 +266,8 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public VertexElement[] Elements { get; private set; }
+
+        public void Dispose() { }
     }
 
     /// <summary>Keeps the bytes it is given, for vertex and index buffers alike.</summary>
@@ -284,6 +286,11 @@ namespace Microsoft.Xna.Framework.Graphics
         public void SetData<T>(T[] data) where T : struct
         {
             Data = RawData.From(data);
+        }
+
+        public void Dispose()
+        {
+            Data = null;
         }
     }
 
