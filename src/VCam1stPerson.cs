@@ -74,9 +74,10 @@ namespace ShadowMap.ZenroDor{
             }
 
             viewDirty=true;
-            // Field of view, clip planes and viewport may have changed, so the projection is
-            // rebuilt as well.
+            // Field of view, clip planes and viewport may have changed, so the projection and the
+            // frustum planes are rebuilt as well.
             projDirty=true;
+            frustumDirty=true;
 
           }
     }

@@ -52,6 +52,7 @@ namespace ShadowMap.ZenroDor
             {
                 fov = value;
                 projDirty = true;
+                frustumDirty = true;
             }
         }
 
@@ -340,7 +341,26 @@ namespace ShadowMap.ZenroDor
                 return;
             }
 
-            Matrix viewProj = GetProjMatrix() * GetViewMatrix();
+            Matrix viewProj = GetViewMatrix() * GetProjMatrix();
+
+            // Clip space keeps -w <= x <= w, -w <= y <= w and 0 <= z <= w. The planes are left,
+            // right, bottom, top, near and far, each with its normal pointing out of the frustum.
+            Vector3 x = new Vector3(viewProj.M11, viewProj.M21, viewProj.M31);
+            Vector3 y = new Vector3(viewProj.M12, viewProj.M22, viewProj.M32);
+            Vector3 z = new Vector3(viewProj.M13, viewProj.M23, viewProj.M33);
+            Vector3 w = new Vector3(viewProj.M14, viewProj.M24, viewProj.M34);
+            frustum[0].Normal = -w - x;
+            frustum[0].D = -viewProj.M44 - viewProj.M41;
+            frustum[1].Normal = x - w;
+            frustum[1].D = viewProj.M41 - viewProj.M44;
+            frustum[2].Normal = -w - y;
+            frustum[2].D = -viewProj.M44 - viewProj.M42;
+            frustum[3].Normal = y - w;
+            frustum[3].D = viewProj.M42 - viewProj.M44;
+            frustum[4].Normal = -z;
+            frustum[4].D = -viewProj.M43;
+            frustum[5].Normal = z - w;
+            frustum[5].D = viewProj.M43 - viewProj.M44;
 
             //normalize planes
             for (uint i = 0; i < 6; i++)
