@@ -253,9 +253,9 @@ namespace ShadowMap.ZenroDor
 
             // One shadow-map row expressed in percent. For example, 1024 rows gives about 0.098.
             float delta = 100f/shadowMapHeight;
-            // Lowers the percentage while the warped focus hull grows and stops at the first drop.
-            // oldArea starts at 0, so the first step never stops. A negative percentage skips the
-            // loop and returns identity.
+            // Lowers the percentage while the warped focus hull grows and stops at the first drop,
+            // returning the step before it. oldArea starts at 0, so the first step never stops. A
+            // negative percentage skips the loop and returns identity.
             for (float l_d = percentage; l_d >= 0; l_d -= delta)
             {
                 SetTrapezoidResolution(out N_, l_d, d1, ray1, ray2, l_ray, p);
@@ -273,6 +273,7 @@ namespace ShadowMap.ZenroDor
                 if (area < oldArea)
                 {
                     l_d += delta;
+                    SetTrapezoidResolution(out N_, l_d, d1, ray1, ray2, l_ray, p);
                     break;
                 }
 
