@@ -120,6 +120,8 @@ namespace ShadowMap.ZenroDor
 
             this.currentAnimation = animIdx;
             // Each change creates a fresh controller, and the previous one is dropped.
+            if (this.controller != null)
+                game.Components.Remove(this.controller);
             this.controller = new AnimationController(game, animator.Animations[animIdx]);
 
             foreach (BonePose bp in animator.BonePoses)

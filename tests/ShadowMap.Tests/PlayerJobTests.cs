@@ -113,6 +113,7 @@ namespace ShadowMap.Tests
             using (GameRun run = new GameRun())
             {
                 run.Frames(60);
+                int components = run.Game.Components.Count;
                 Keys[] keys = { Keys.W, Keys.A, Keys.S, Keys.D };
                 string[] clips = { "jump", "attack1", "attack2", "attack3" };
                 for (int a = 0; a < keys.Length; a++)
@@ -141,6 +142,8 @@ namespace ShadowMap.Tests
                 run.Frames(5 * 60 - 1);
                 Assert.Equal("idle1", run.Clip);
                 Assert.True(run.Field<float>("idleTimeOut") < 5.0f);
+                // Each clip change replaces the controller among the game's components.
+                Assert.Equal(components, run.Game.Components.Count);
             }
         }
     }
