@@ -357,7 +357,7 @@ namespace ShadowMap.ZenroDor
             o2 = p2;
             o3 = p3;
 
-            MapTrapezoidToSquare( out N, p0, p1, p2, p3 );
+            MapTrapezoidToSquare( out N, p1, p0, p3, p2 );
         }
 
     }
