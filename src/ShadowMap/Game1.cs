@@ -972,7 +972,7 @@ namespace ShadowMap {
 
                         myCharacter.RenderDepth = false;
                         myCharacter.SetViewProjectionTrapezoidal(player.Camera.GetViewMatrix(), player.Camera.GetProjMatrix(), trapezoidal);
-                        myCharacter.SetLightWorldViewProjection(charWorldMatrix[i] * light0.View * light0.Projection, shadowMap, null, intensityMap, renderSceneMode == RenderSceneMode.RenderSoftShadow);
+                        myCharacter.SetLightWorldViewProjection(charWorldMatrix[i] * light0.View * light0.Projection, shadowMap, penumbraMap[currentTexture], intensityMap, renderSceneMode == RenderSceneMode.RenderSoftShadow);
 
                         skinAnimator.World = charWorldMatrix[i];
                         skinAnimator.Draw(gameTime);
@@ -1049,8 +1049,8 @@ namespace ShadowMap {
             // Blending is on only around the river draw and is turned off again at the end, so
             // later draws are opaque.
             graphics.GraphicsDevice.RenderState.AlphaBlendEnable = true;
-            graphics.GraphicsDevice.RenderState.AlphaSourceBlend = Blend.SourceAlpha;
-            graphics.GraphicsDevice.RenderState.AlphaDestinationBlend = Blend.InverseSourceAlpha;
+            graphics.GraphicsDevice.RenderState.SourceBlend = Blend.SourceAlpha;
+            graphics.GraphicsDevice.RenderState.DestinationBlend = Blend.InverseSourceAlpha;
 
             // Render the quad, using the above effect
             effect.Begin();

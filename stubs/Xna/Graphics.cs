@@ -126,8 +126,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public bool AlphaTestEnable { get; set; }
         public Blend SourceBlend { get; set; }
         public Blend DestinationBlend { get; set; }
-        public Blend AlphaSourceBlend { get; set; }
-        public Blend AlphaDestinationBlend { get; set; }
     }
 
     public class GraphicsDeviceCreationParameters
