@@ -136,10 +136,10 @@ namespace ShadowMap.ZenroDor
 
         public void SetAnimation(String animName, bool loop)
         {
-            // An unknown name gives -1. That equals the initial currentAnimation, so it is ignored
-            // until an animation has been set.
+            // An unknown name gives -1 and is ignored, so the current clip keeps playing.
             int currAnimationIdx = animator.Animations.Keys.IndexOf(animName);
-            SetAnimation(currAnimationIdx, loop);
+            if (currAnimationIdx != -1)
+                SetAnimation(currAnimationIdx, loop);
         }
 
         /// <summary>
