@@ -439,7 +439,7 @@ namespace ShadowMap.ZenroDor
             thirdPersonCharacter.SetLightWorldViewProjection(world * lightViewProjection, shadowMap, penumbraMap, intensityMap, softShadow);
 
             animator.World = world;
-            ((DrawableGameComponent)animator).Draw(gameTime);
+            animator.Draw(gameTime);
         }
 
         /// <summary>
@@ -473,7 +473,7 @@ namespace ShadowMap.ZenroDor
             thirdPersonCharacter.SetViewProjectionTrapezoidal(view, projection, trapezoidal);
 
             animator.World = world;
-            ((DrawableGameComponent)animator).Draw(gameTime);
+            animator.Draw(gameTime);
         }
 
         private const uint MaxCallbackFunction = 255;

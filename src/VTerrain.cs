@@ -125,12 +125,12 @@ namespace ShadowMap.ZenroDor
 
             if (reverseQuad == true)
             {
-                height1 = (float)heightMap.Data[nTileX + (nTileZ * heightMap.Width)] * vecScale.Y;
-                height4 = (float)heightMap.Data[(nTileX + 1) + ((nTileZ + 1) * heightMap.Width)] * vecScale.Y;
+                height1 = heightMap.Data[nTileX + (nTileZ * heightMap.Width)] * vecScale.Y;
+                height4 = heightMap.Data[(nTileX + 1) + ((nTileZ + 1) * heightMap.Width)] * vecScale.Y;
 
                 if (partialX < partialZ)
                 {
-                    height3 = (float)heightMap.Data[nTileX + (nTileZ+1) * heightMap.Width] * vecScale.Y;
+                    height3 = heightMap.Data[nTileX + (nTileZ+1) * heightMap.Width] * vecScale.Y;
                     // The corner off the chosen triangle is replaced so all four lie on one plane.
                     // The bilinear blend below then equals planar interpolation over that
                     // triangle.
@@ -138,26 +138,26 @@ namespace ShadowMap.ZenroDor
                 }
                 else
                 {
-                    height2 = (float)heightMap.Data[(nTileX + 1) + (nTileZ * heightMap.Width)] * vecScale.Y;
+                    height2 = heightMap.Data[(nTileX + 1) + (nTileZ * heightMap.Width)] * vecScale.Y;
                     height3 = height1 + (height4 - height2);
                 }
             }
             else
             {
-                height2 = (float)heightMap.Data[(nTileX + 1) + (nTileZ * heightMap.Width)] * vecScale.Y;
-                height3 = (float)heightMap.Data[nTileX + (nTileZ + 1) * heightMap.Width] * vecScale.Y;
+                height2 = heightMap.Data[(nTileX + 1) + (nTileZ * heightMap.Width)] * vecScale.Y;
+                height3 = heightMap.Data[nTileX + (nTileZ + 1) * heightMap.Width] * vecScale.Y;
 
                 // Diagonal from (x+1, z) to (x, z+1). Example: corners 1, 2, 3 = 0, 4, 8 with
                 // partials 0.25, 0.25 give height4 = 12 and a result of 3, which is 4 * 0.25 + 8 *
                 // 0.25.
                 if (partialX < 1.0f - partialZ)
                 {
-                    height1 = (float)heightMap.Data[nTileX + (nTileZ * heightMap.Width)] * vecScale.Y;
+                    height1 = heightMap.Data[nTileX + (nTileZ * heightMap.Width)] * vecScale.Y;
                     height4 = height3 + (height2 - height1);
                 }
                 else
                 {
-                    height4 = (float)heightMap.Data[(nTileX + 1) + ((nTileZ + 1) * heightMap.Width)] * vecScale.Y;
+                    height4 = heightMap.Data[(nTileX + 1) + ((nTileZ + 1) * heightMap.Width)] * vecScale.Y;
                     height1 = height2 + (height3 - height4);
                 }
             }
@@ -176,7 +176,7 @@ namespace ShadowMap.ZenroDor
             {
                 device.Vertices[0].SetSource(mesh[i].vertexBuffer, 0, VVertex.SizeInBytes);
                 device.Indices = mesh[i].indexBuffer;
-                device.DrawIndexedPrimitives(PrimitiveType.TriangleStrip, 0, 0, (ushort)(BlockWidth * BlockHeight), 0, (int)primitiveCount);
+                device.DrawIndexedPrimitives(PrimitiveType.TriangleStrip, 0, 0, BlockWidth * BlockHeight, 0, (int)primitiveCount);
             }
         }
 
@@ -253,7 +253,7 @@ namespace ShadowMap.ZenroDor
                             // Past the far edge GetHeightMapNormal returns Up.
                             Vector3 normal = (GetHeightMapNormal(x, z) + GetHeightMapNormal(x + 1, z) + GetHeightMapNormal(x + 1, z + 1) + GetHeightMapNormal(x, z + 1)) / 4.0f;
                             Vector2 texCoord0 = new Vector2((float)x / heightMap.Width, (float)z / heightMap.Height);
-                            Vector2 texCoord1 = new Vector2((float)x / 6.0f, (float)z / 6.0f);
+                            Vector2 texCoord1 = new Vector2(x / 6.0f, z / 6.0f);
 
                             currentMesh.vertex[nVertex++] = new VVertex(position, normal, texCoord0, texCoord1);
                         }
@@ -312,7 +312,7 @@ namespace ShadowMap.ZenroDor
 
         public float GetHeightData(uint vx, uint vz)
         {
-            uint index = (uint)(vz)* (uint)(heightMap.Width) + vx;
+            uint index = vz * (uint)heightMap.Width + vx;
             return heightMap.Data[index];
         }
 
@@ -358,7 +358,6 @@ namespace ShadowMap.ZenroDor
             if (context == null || player == null)
                 return;
 
-            BoundingBox box = player.VolumeInfo;
             Vector3 playerPosition = player.Position;
             Vector3 playerVelocity = player.Velocity;
 

@@ -409,9 +409,6 @@ namespace ShadowMap {
                     // earlier to prevent a small chance of running out of memory later
                     System.GC.Collect();
                     System.GC.WaitForPendingFinalizers();
-
-                    VertexDeclaration a = new VertexDeclaration(graphics.GraphicsDevice,
-                        VVertex.VertexElements);
                 }
                 catch (Exception e) {
                     e.ToString();
@@ -472,7 +469,7 @@ namespace ShadowMap {
                             // centres are 2r apart. Dividing by the circle area maps r = 0 to 0.5
                             // and r = Rmax to 0, so every stored byte stays at or below 127 (0.5 *
                             // 255 = 127.5 truncates to 127).
-                            float b = Rmax*Rmax*(float)Math.Acos((double)((float)r/(float)Rmax));
+                            float b = Rmax*Rmax*(float)Math.Acos((double)(r/Rmax));
                             float c = b-a;
                             area = c/(Rmax*Rmax*(float)Math.PI);
                         }
@@ -1108,7 +1105,7 @@ namespace ShadowMap {
                 findBoundaryEffect.Parameters["ShadowMap"].SetValue(shadowMap);
                 findBoundaryEffect.Parameters["DeltaZ"].SetValue(0.4f);
                 // One texel in texture coordinates: 1 / 2048 ≈ 0.000488.
-                findBoundaryEffect.Parameters["ShadowMapDelta"].SetValue(1.0f / (float)shadowMap.Width);
+                findBoundaryEffect.Parameters["ShadowMapDelta"].SetValue(1.0f / shadowMap.Width);
                 RenderQuad(findBoundaryEffect);
 
                 // Resolve the render target
@@ -1123,7 +1120,7 @@ namespace ShadowMap {
                 penumbraEffect.Parameters["LightRadius"].SetValue(light0.LightRadius);
                 penumbraEffect.Parameters["IntensityTexture"].SetValue(intensityMap);
                 penumbraEffect.Parameters["ShadowMap"].SetValue(shadowMap);
-                penumbraEffect.Parameters["ShadowMapDelta"].SetValue(1.0f / (float)shadowMap.Width);
+                penumbraEffect.Parameters["ShadowMapDelta"].SetValue(1.0f / shadowMap.Width);
 
                 // Step lengths, in texels, of each JFA pass
                 int[] depth = new int[] {
@@ -1145,7 +1142,7 @@ namespace ShadowMap {
                     // Steps are converted from texels to texture coordinates: 32 / 2048 = 0.015625
                     // and 1 / 2048 ≈ 0.000488. The single-texel pass runs ahead of the halving run
                     // 32..1, so boundary data can travel at most 1 + 63 = 64 texels in total.
-                    penumbraEffect.Parameters["JfaStepLength"].SetValue((float)k * 1.0f / (float)shadowMap.Width);
+                    penumbraEffect.Parameters["JfaStepLength"].SetValue((float)k / shadowMap.Width);
 
                     RenderQuad(penumbraEffect);
 
