@@ -213,8 +213,8 @@ namespace ShadowMap.ZenroDor
 
         private bool BuildMeshes()
         {
-            int numQuadsWide = (heightMap.Width - 1) / QuadsWide;
-            int numQuadsHigh = (heightMap.Height - 1) / QuadsHigh;
+            int numBlocksWide = (heightMap.Width - 1) / QuadsWide;
+            int numBlocksHigh = (heightMap.Height - 1) / QuadsHigh;
 
             //
             // build mesh blocks
@@ -228,11 +228,11 @@ namespace ShadowMap.ZenroDor
             int nVertex, i;
             uint x, z;
 
-            for (uint yBlock = 0; yBlock < numQuadsHigh; ++yBlock)
+            for (uint yBlock = 0; yBlock < numBlocksHigh; ++yBlock)
             {
-                for (uint xBlock = 0; xBlock < numQuadsWide; ++xBlock)
+                for (uint xBlock = 0; xBlock < numBlocksWide; ++xBlock)
                 {
-                    VMesh currentMesh = mesh[yBlock * numQuadsWide + xBlock];
+                    VMesh currentMesh = mesh[yBlock * numBlocksWide + xBlock];
 
                     if (currentMesh.AddVertex(nVertexCount) < 0 ||
                         currentMesh.AddIndex(nIndexCount) < 0)                    
@@ -263,30 +263,30 @@ namespace ShadowMap.ZenroDor
                     ushort nStart = 0;
 
                     nVertex = 0;
-                    for (i = 0; i < 16; ++i)
+                    for (i = 0; i < QuadsHigh; ++i)
                     {
                         // Odd rows run right to left, so the strip continues from the column where
                         // the previous row ended, with no restart.
                         if ((i % 2) != 0)
                         {
-                            for (x = 0; x < 17; ++x)
+                            for (x = 0; x < BlockWidth; ++x)
                             {
                                 currentMesh.index[nVertex++] = nStart;
-                                if (x < 16)
+                                if (x < QuadsWide)
                                 {
-                                    currentMesh.index[nVertex++] = (ushort)(nStart + 17);
+                                    currentMesh.index[nVertex++] = (ushort)(nStart + BlockWidth);
                                     --nStart;
                                 }
                             }
                         }
                         else
                         {
-                            for (x = 0; x < 17; ++x)
+                            for (x = 0; x < BlockWidth; ++x)
                             {
                                 currentMesh.index[nVertex++] = nStart;
-                                if (x < 16)
+                                if (x < QuadsWide)
                                 {
-                                    currentMesh.index[nVertex++] = (ushort)(nStart + 17);
+                                    currentMesh.index[nVertex++] = (ushort)(nStart + BlockWidth);
                                     ++nStart;
                                 }
                             }
@@ -294,7 +294,7 @@ namespace ShadowMap.ZenroDor
 
                         // After an even row nStart lands on column 16 of the next row. After an
                         // odd row it lands on column 0.
-                        nStart += 17;
+                        nStart += BlockWidth;
                     }
 
                     // Supplies row 16, column 0, which the last row pass leaves out.
