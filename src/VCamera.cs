@@ -420,11 +420,11 @@ namespace ShadowMap.ZenroDor
         public Vector3[] GetFrustumWorld(float znear, float zfar)
         {
             float ratio = (float)viewport.Width / (float)viewport.Height;
-            float tanFovHalfTan = (float)Math.Tan(MathHelper.ToRadians(fov / 2.0f));
-            float nearHeight = tanFovHalfTan * znear;
+            float tanHalfFov = (float)Math.Tan(MathHelper.ToRadians(fov / 2.0f));
+            float nearHeight = tanHalfFov * znear;
             float nearWidth = nearHeight * ratio;
 
-            float farHeight = tanFovHalfTan * zfar;
+            float farHeight = tanHalfFov * zfar;
             float farWidth = farHeight * ratio;
 
             Vector3[] points = new Vector3[8];

@@ -60,18 +60,18 @@ namespace ShadowMap.ZenroDor
                 for (int i = 0; i < mesh.MeshParts.Count; i++)
                 {
                     ModelMeshPart part = mesh.MeshParts[i];
-                    BasicPaletteEffect efect = (BasicPaletteEffect)part.Effect;
+                    BasicPaletteEffect oldEffect = (BasicPaletteEffect)part.Effect;
                     // Each part gets its own clone so that parts keep separate textures.
                     part.Effect = newEffect.Clone( graphicsDevice );
                     // The texture is read from the old effect before that effect is disposed. Parts
                     // may share it, so it is disposed after the last part has read it.
-                    part.Effect.Parameters["BasicTexture"].SetValue( efect.Texture );
-                    if (!oldEffects.Contains(efect))
-                        oldEffects.Add(efect);
+                    part.Effect.Parameters["BasicTexture"].SetValue( oldEffect.Texture );
+                    if (!oldEffects.Contains(oldEffect))
+                        oldEffects.Add(oldEffect);
                 }
             }
-            foreach (Effect efect in oldEffects)
-                efect.Dispose();
+            foreach (Effect oldEffect in oldEffects)
+                oldEffect.Dispose();
             // Called once, after every part holds its replacement effect.
             animator.InitializeEffectParams();
         }
@@ -93,17 +93,17 @@ namespace ShadowMap.ZenroDor
                     for (int i = 0; i < mesh.MeshParts.Count; i++)
                     {
                         ModelMeshPart part = mesh.MeshParts[i];
-                        BasicPaletteEffect efect = part.Effect as BasicPaletteEffect;
-                        if (efect == null)
+                        BasicPaletteEffect oldEffect = part.Effect as BasicPaletteEffect;
+                        if (oldEffect == null)
                             continue;
                         part.Effect = effect.Clone( graphicsDevice );
-                        part.Effect.Parameters["BasicTexture"].SetValue( efect.Texture );
-                        if (!oldEffects.Contains(efect))
-                            oldEffects.Add(efect);
+                        part.Effect.Parameters["BasicTexture"].SetValue( oldEffect.Texture );
+                        if (!oldEffects.Contains(oldEffect))
+                            oldEffects.Add(oldEffect);
                     }
                 }
-                foreach (Effect efect in oldEffects)
-                    efect.Dispose();
+                foreach (Effect oldEffect in oldEffects)
+                    oldEffect.Dispose();
             }
             // The animator is built after the swap. A null effect leaves the loaded effects in
             // place.

@@ -6,7 +6,7 @@ namespace ShadowMap.ZenroDor
     {
         static Stopwatch stopwatch = new Stopwatch();
         static int updates = 0;
-        static int fps = 20;
+        static int updatesPerAverage = 20;
 
         public static void BeginProfiler()
         {
@@ -20,7 +20,7 @@ namespace ShadowMap.ZenroDor
             
             // Averages only the time between BeginProfiler and EndProfiler over 20 pairs. For
             // example, 400 ms over 20 pairs gives 20 ms.
-            if (updates == fps)
+            if (updates == updatesPerAverage)
             {
                 float result = (float)stopwatch.ElapsedMilliseconds / updates;
 

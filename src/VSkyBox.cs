@@ -132,17 +132,17 @@ namespace ShadowMap.ZenroDor{
 		graphicsDevice.Vertices[0].SetSource(vertexBuffer, 0, VertexPositionTexture.SizeInBytes);
 
 		skyboxFx.Begin();
-		for (int pass = 0; pass < 6; pass++)
+		for (int face = 0; face < 6; face++)
 		{
-			// Face number pass draws indices pass*4 to pass*4+3 as one strip with the matching
+			// Each face draws indices face*4 to face*4+3 as one strip with the matching
 			// texture.
-			skyboxFx.Parameters["SkyTexture"].SetValue(skyboxTexture[pass]);
+			skyboxFx.Parameters["SkyTexture"].SetValue(skyboxTexture[face]);
 
-			foreach (EffectPass pass2 in skyboxFx.CurrentTechnique.Passes)
+			foreach (EffectPass pass in skyboxFx.CurrentTechnique.Passes)
 			{
-				pass2.Begin();
-				graphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleStrip, 0, 0, 24, pass * 4, 2);
-				pass2.End();
+				pass.Begin();
+				graphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleStrip, 0, 0, 24, face * 4, 2);
+				pass.End();
 			}
 		}
 		skyboxFx.End();
