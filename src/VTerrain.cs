@@ -421,8 +421,7 @@ namespace ShadowMap.ZenroDor
             if (player == null)
                 return;
 
-            Vector3 playerPos = player.Position;
-            ((VCam3rdPerson)camera).SetLookAt(playerPos);
+            ((VCam3rdPerson)camera).SetLookAt(player.Position);
         }
 
         public static readonly UpdateCamera UpdateCameraCallback = new UpdateCamera(UpdateCamera);
